@@ -712,6 +712,7 @@ namespace NotificationLib
                     Thread.Sleep(1000);
                     AsyncFileProcessorThread.Abort();
                     AsyncFileProcessorThread = null;
+                    _fileWatcherStarted = false;
                 }
                 return true;
             }
@@ -1264,6 +1265,7 @@ namespace NotificationLib
             {
                 Log.Debug($"START");
                 Log.Info($"Start FileWatcher ...");
+                SetFileProcessorStopSignal(false);
                 AsyncFileProcessorThread = new Thread(AsyncFileProcessor);
                 AsyncFileProcessorThread.Start();
                 _fileWatcherStarted = true;
