@@ -153,7 +153,7 @@ public class Api : IDisposable
 		string callbackUrl = ""
 		)
 	{
-		return Worker.SubscribeDelegate(appName, msgHandler, msgAppFilter, msgTypeFilter, msgContentFilter, remoteServerUrl, "");
+		return Worker.SubscribeDelegate(appName, msgHandler, msgAppFilter, msgTypeFilter, msgContentFilter, remoteServerUrl, callbackUrl);
 	}
 
 	public string SubscribeEvent(
@@ -169,7 +169,7 @@ public class Api : IDisposable
 		string callbackUrl = ""
 		)
 	{
-		return Worker.SubscribeEvent(appName, appWindowName, appWindowHandle, appEventName, appEventId, msgAppFilter, msgTypeFilter, msgContentFilter, remoteServerUrl, "");
+		return Worker.SubscribeEvent(appName, appWindowName, appWindowHandle, appEventName, appEventId, msgAppFilter, msgTypeFilter, msgContentFilter, remoteServerUrl, callbackUrl);
 	}
 
 	public bool NotifySubscriber(string subscriptionId, string appName, string msgType, string msgData, string sourceIp)

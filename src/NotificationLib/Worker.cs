@@ -34,6 +34,8 @@ namespace NotificationLib
         private object _GetStatusJsonLock = new object();
         private object _SubscribeDelegateLock = new object();
         private object _SubscribeEventLock = new object();
+        private object _NotifySubscriberLock = new object();
+        private object _BroadcastLock = new object();
         private object _UnsubscribeLock = new object();
         private object _UnsubscribeAllLock = new object();
         private object _SubscribeImplLock = new object();
@@ -278,6 +280,17 @@ namespace NotificationLib
                     Log.Debug($"DONE");
                 }
             }
+        }
+        private Subscription GetSubscription(string subscriptionId)
+        {
+            foreach(var s in Subscriptions)
+            {
+                if(s != null && subscriptionId != null && subscriptionId.Equals(s.SubscriptionId))
+                {
+                    return s;
+                }
+            }
+            return null;
         }
         private HttpServerSimple HttpServer
         {
@@ -986,11 +999,100 @@ namespace NotificationLib
         }
         public bool NotifySubscriber(string subscriptionId, string appName, string msgType, string msgData, string sourceIp)
         {
-            return true;
+            lock(_NotifySubscriberLock)
+            {
+                try
+                {
+                    Log.Debug($"START");
+                    Log.Info($"NotifySubscriber('{subscriptionId}') request from '{appName}', msgType '{msgType}', sourceIp '{sourceIp}' ...");
+                    var subscription = GetSubscription(subscriptionId);
+                    if(subscription == null)
+                    {
+                        throw new Exception($"Subscription '{subscriptionId}' not found");
+                    }
+                    return PostNotificationImpl(subscription, msgData);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex);
+                    return false;
+                }
+                finally
+                {
+                    Log.Debug($"DONE");
+                }
+            }
         }
         public bool Broadcast(string appName, string msgType, string msgData, string sourceIp)
         {
-            return true;
+            lock(_BroadcastLock)
+            {
+                try
+                {
+                    Log.Debug($"START");
+                    Log.Info($"Broadcast request from '{appName}', msgType '{msgType}', sourceIp '{sourceIp}' ...");
+                    var res = true;
+                    foreach(var s in Subscriptions)
+                    {
+                        if(s == null)
+                        {
+                            continue;
+                        }
+                        if(!String.IsNullOrEmpty(s.MsgAppFilter) && !s.MsgAppFilter.Equals(appName, StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
+                        if(!String.IsNullOrEmpty(s.MsgTypeFilter) && !s.MsgTypeFilter.Equals(msgType, StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
+                        if(!String.IsNullOrEmpty(s.MsgContentFilter) && (msgData == null || !msgData.Contains(s.MsgContentFilter)))
+                        {
+                            continue;
+                        }
+                        if(!PostNotificationImpl(s, msgData))
+                        {
+                            Log.Warn($"Broadcast to '{s.SubscriptionId}' failed");
+                            res = false;
+                        }
+                    }
+                    return res;
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex);
+                    return false;
+                }
+                finally
+                {
+                    Log.Debug($"DONE");
+                }
+            }
+        }
+        private bool PostNotificationImpl(Subscription s, string data)
+        {
+            try
+            {
+                Log.Debug($"START");
+                if(s.AppType.Equals("D"))
+                {
+                    return PostHandlerDelegateImpl(s, data, threaded:true, null);
+                }
+                if(s.AppType.Equals("E"))
+                {
+                    return PostWindowEventImpl(s, data, threaded:false, null);
+                }
+                return false;
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex);
+                return false;
+            }
+            finally
+            {
+                Log.Debug($"DONE");
+            }
         }
         public bool Unsubscribe(string subscriptionId)
         {
@@ -1000,15 +1102,7 @@ namespace NotificationLib
                 {
                     Log.Debug($"START");
                     Log.Info($"Unsubscribe('{subscriptionId}') ...");
-                    Subscription subscription = null;
-                    foreach(var s in Subscriptions)
-                    {
-                        if(s != null && subscriptionId != null && subscriptionId.Equals(s.SubscriptionId))
-                        {
-                            subscription = s;
-                            break;
-                        }
-                    }
+                    Subscription subscription = GetSubscription(subscriptionId);
                     if(!UnsubscribeImpl(subscription))
                     {
                         throw new Exception($"Unsubscribe('{subscriptionId}') failed");
@@ -2029,7 +2123,16 @@ namespace NotificationLib
                     {
                         var s = new SubscriptionStatus();
                         s.SubscriptionId = subscription.SubscriptionId;
+                        s.AppType = subscription.AppType;
                         s.AppName = subscription.AppName;                        
+                        s.AppWindowName = subscription.AppWindowName;
+                        s.AppWindowHandle = subscription.AppWindowHandle;
+                        s.AppWindowEventName = subscription.EventName;
+                        s.AppWindowMessageCode = subscription.EventId;
+                        s.MsgAppFilter = subscription.MsgAppFilter;
+                        s.MsgTypeFilter = subscription.MsgTypeFilter;
+                        s.MsgContentFilter = subscription.MsgContentFilter;
+                        s.CallbackUrl = subscription.CallbackUrl;
                         slist.Add(s);
                     }
                     return slist;
