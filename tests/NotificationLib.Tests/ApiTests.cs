@@ -61,7 +61,7 @@ public class ApiTests
 			Assert.Equal("running", t.Api.GetHttpListenerStatus());
 			Assert.True(t.Api.StopHttpListener());
 			Assert.Equal("stopped", t.Api.GetHttpListenerStatus());
-			Assert.True(TestApi.WaitFor(() => !TestApi.PortAnswers(t.Port)), "the port stayed open");
+			Assert.True(TestApi.WaitFor(() => TestApi.PortClosed(t.Port)), "the port stayed open");
 		}
 	}
 
@@ -129,7 +129,7 @@ public class ApiTests
 		using (var t = new TestApi()) {
 			t.StartListener();
 			t.Api.Dispose();
-			Assert.True(TestApi.WaitFor(() => !TestApi.PortAnswers(t.Port)), "the port stayed open");
+			Assert.True(TestApi.WaitFor(() => TestApi.PortClosed(t.Port)), "the port stayed open");
 		}
 	}
 }

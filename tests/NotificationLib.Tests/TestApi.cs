@@ -82,13 +82,38 @@ internal sealed class TestApi : IDisposable
 		return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
 	}
 
+	/// <summary>
+	/// Connects and waits until the server has taken the connection and closed it, so that no
+	/// accept is still pending when a test stops the listener: Mono's HttpListener crashes the
+	/// process on an accept that completes after it closed.
+	/// </summary>
 	public static bool PortAnswers(int port)
 	{
 		try {
 			using (var client = new TcpClient()) {
 				client.Connect(IPAddress.Loopback, port);
+				client.Client.Shutdown(SocketShutdown.Send);
+				client.ReceiveTimeout = 5000;
+				client.GetStream().Read(new byte[1], 0, 1);
 				return true;
 			}
+		}
+		catch (SocketException) {
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// True once nothing listens on the port; it binds rather than connects, for the reason above.
+	/// </summary>
+	public static bool PortClosed(int port)
+	{
+		var probe = new TcpListener(IPAddress.Any, port);
+		probe.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+		try {
+			probe.Start();
+			probe.Stop();
+			return true;
 		}
 		catch (SocketException) {
 			return false;
