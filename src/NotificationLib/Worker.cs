@@ -21,8 +21,7 @@ namespace NotificationLib
         private object _IncremetRequestsProcessedLock = new object();
         private object _GetFileProcessorStopSignalLock = new object();
         private object _SetFileProcessorStopSignalLock = new object();
-        private object _AddSubscriptionLock = new object();
-        private object _RemoveSubscriptionLock = new object();
+        private object _SubscriptionsLock = new object();
         private object _GetNotificationIDLock = new object();
         private object _GetVersionInfoLock = new object();
         private object _StartHttpListenerLock = new object();
@@ -218,12 +217,12 @@ namespace NotificationLib
         }
         private bool AddSubscription(Subscription s)
         {
-            lock(_AddSubscriptionLock)
+            lock(_SubscriptionsLock)
             {
                 try
                 {
                     Log.Debug($"START");
-                    var subscriptions = Subscriptions;
+                    var subscriptions = new List<Subscription>(Subscriptions);
                     subscriptions.Add(s);
                     Subscriptions = subscriptions;
                     return true;
@@ -241,7 +240,7 @@ namespace NotificationLib
         }
         private bool RemoveSubscription(Subscription s)
         {
-            lock(_RemoveSubscriptionLock)
+            lock(_SubscriptionsLock)
             {
                 try
                 {
@@ -1358,6 +1357,10 @@ namespace NotificationLib
             try
             {
                 Log.Debug($"START");
+                if(AsyncFileProcessorThread != null && AsyncFileProcessorThread.IsAlive)
+                {
+                    return true;
+                }
                 Log.Info($"Start FileWatcher ...");
                 SetFileProcessorStopSignal(false);
                 AsyncFileProcessorThread = new Thread(AsyncFileProcessor);
@@ -1609,6 +1612,7 @@ namespace NotificationLib
                         catch (Exception ex)
                         {
                             Log.Error(ex);
+                            Thread.Sleep(1000);
                         }
                     }
                     return;
@@ -2740,16 +2744,12 @@ namespace NotificationLib
                 try
                 {
                     Log.Debug($"START");
-                    new Thread(() =>
+                    string path = GetAsyncQueueDirectoryInput();
+                    string filePathName = WriteNotificationToFile(path, id, data, "txt");
+                    if(string.IsNullOrEmpty(filePathName))
                     {
-                        string path = GetAsyncQueueDirectoryInput();
-                        string filePathName = WriteNotificationToFile(path, id, data, "txt");
-                        if(string.IsNullOrEmpty(filePathName))
-                        {
-                            throw new Exception($"WriteNotificationToFile failed");
-                        }
-                    })
-                    .Start();
+                        throw new Exception($"WriteNotificationToFile failed");
+                    }
                     return true;
                 }
                 catch (Exception ex)
@@ -3060,7 +3060,7 @@ namespace NotificationLib
             catch (Exception ex)
             {
                 Log.Error(ex);
-                return;
+                throw;
             }
             finally
             {

@@ -3,10 +3,12 @@
  * and /status paths, unsubscribing, and teardown.
  */
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 
@@ -120,6 +122,29 @@ public class ApiTests
 
 			Assert.True(t.Api.UnsubscribeAll());
 			Assert.Empty((ArrayList)TestApi.Json(t.Api.GetStatusJson())["Subscriptions"]);
+		}
+	}
+
+	[Fact]
+	public void SubscribeWhileUnsubscribingLosesNoSubscription()
+	{
+		using (var t = new TestApi()) {
+			var handler = new Inbox();
+			var old = new List<string>();
+			for (var i = 0; i < 1000; i++) {
+				old.Add(t.Api.SubscribeDelegate("Old", handler.Handle));
+			}
+			var subscriber = new Thread(() => {
+				for (var i = 0; i < 1000; i++) {
+					t.Api.SubscribeDelegate("New", handler.Handle);
+				}
+			});
+			subscriber.Start();
+			foreach (var id in old) {
+				Assert.True(t.Api.Unsubscribe(id));
+			}
+			subscriber.Join();
+			Assert.Equal(1000, ((ArrayList)TestApi.Json(t.Api.GetStatusJson())["Subscriptions"]).Count);
 		}
 	}
 

@@ -4,6 +4,8 @@
  * NotificationInfo.
  */
 using System.Collections;
+using System.IO;
+using System.Net;
 using Xunit;
 
 
@@ -39,6 +41,20 @@ public class QueueTests
 			Assert.True(TestApi.WaitFor(() => t.QueueFiles("success").Length == 1));
 			Assert.Equal(1, QueueCount(t, "Success"));
 			Assert.Empty(t.QueueFiles("input"));
+		}
+	}
+
+	[Fact]
+	public void QueueThatCannotBeWrittenAnswersAnError()
+	{
+		var inbox = new Inbox();
+		using (var t = StartQueued(inbox)) {
+			Directory.CreateDirectory(t.Queue);
+			File.WriteAllText(Path.Combine(t.Queue, "input"), "a file where the folder belongs");
+			t.Set("NotificationLib.Processing.Async", "true");
+
+			Assert.Equal(HttpStatusCode.InternalServerError, t.Post("/notification", "not queued").StatusCode);
+			Assert.Equal(HttpStatusCode.OK, t.Get("/status").StatusCode);
 		}
 	}
 
