@@ -18,7 +18,7 @@ namespace NotificationLib
         #region locks
         private object _GetRequestsProcessedLock = new object();
         private object _SetRequestsProcessedLock = new object();
-        private object _IncremetRequestsProcessedLock = new object();
+        private object _IncrementRequestsProcessedLock = new object();
         private object _GetFileProcessorStopSignalLock = new object();
         private object _SetFileProcessorStopSignalLock = new object();
         private object _SubscriptionsLock = new object();
@@ -161,9 +161,9 @@ namespace NotificationLib
                 _requestsProcessed = value;
             }
         }
-        private int IncremetRequestsProcessed()
+        private int IncrementRequestsProcessed()
         {
-            lock(_IncremetRequestsProcessedLock)
+            lock(_IncrementRequestsProcessedLock)
             {
                 var value = GetRequestsProcessed();
                 value++;
@@ -1447,7 +1447,7 @@ namespace NotificationLib
                 _QueueFileCreated = flag;
             }
         }
-        private void InitializeQueueFileWatcher(string path, string searhPattern)
+        private void InitializeQueueFileWatcher(string path, string searchPattern)
         {
             try
             {
@@ -1461,7 +1461,7 @@ namespace NotificationLib
                 }
                 _queueWatcher.Path = path;
                 _queueWatcher.IncludeSubdirectories = false;
-                _queueWatcher.Filter = searhPattern;
+                _queueWatcher.Filter = searchPattern;
                 _queueWatcher.NotifyFilter = NotifyFilters.FileName
                                     | NotifyFilters.DirectoryName
                                     | NotifyFilters.LastWrite
@@ -1888,7 +1888,7 @@ namespace NotificationLib
                 try
                 {
                     Log.Debug($"START");
-                    IncremetRequestsProcessed();
+                    IncrementRequestsProcessed();
                     HttpListenerRequest request = httpListenerContext.Request;
                     if(doDumpRequestInfo)
                     {
@@ -2357,7 +2357,7 @@ namespace NotificationLib
                 Log.Debug($"DONE");
             }
         }
-        private bool ExistsMessageIdInDirectory(string notifificationId, string path, string fileExt = "txt")
+        private bool ExistsMessageIdInDirectory(string notificationId, string path, string fileExt = "txt")
         {
             lock(_ExistsMessageIdInDirectoryLock)
             {
@@ -2365,7 +2365,7 @@ namespace NotificationLib
                 {
                     Log.Debug($"START");
                     var d = new DirectoryInfo(path);
-                    var f = d.GetFiles($"{notifificationId}.{fileExt}");
+                    var f = d.GetFiles($"{notificationId}.{fileExt}");
                     if(f.Length == 0)
                     {
                         return false;
