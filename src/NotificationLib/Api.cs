@@ -31,8 +31,7 @@ public class Api : IDisposable
 				if (disposing) {
 					// Teardown reports failure by returning false; throwing here routes that into
 					// the same catch that ignores every other disposal error.
-					var bTeardown = Teardown();
-					if (bTeardown == false) {
+					if (!Teardown()) {
 						throw new Exception("Teardown failed");
 					}
 				}

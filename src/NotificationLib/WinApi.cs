@@ -17,9 +17,7 @@ public static class WinApi
 	public static byte[] Malloc(int buflen)
 	{
 		// Returns buflen+1 zero bytes; for example, Malloc(3) gives four zero bytes.
-		byte[] retBuf = new byte[buflen+1];
-		retBuf = System.Text.Encoding.ASCII.GetBytes(new string('\0', buflen+1));
-		return retBuf;
+		return System.Text.Encoding.ASCII.GetBytes(new string('\0', buflen+1));
 	}
 
 	public static IntPtr MemCopy(string str)
@@ -71,8 +69,7 @@ public static class WinApi
 		try {
 			// On .NET Framework, Encoding.Default is the system ANSI code page, so characters it
 			// cannot represent are replaced.
-			var ret = StrCpy(str, Encoding.Default);
-			return ret;
+			return StrCpy(str, Encoding.Default);
 		}
 		catch {
 			return null;
@@ -85,8 +82,7 @@ public static class WinApi
 			if (str == null) {
 				return null;
 			}
-			byte[] strBytes = Malloc(str.Length + 1);
-			strBytes = encoding.GetBytes(str);
+			byte[] strBytes = encoding.GetBytes(str);
 			int strByteCount = strBytes.Length;
 			// The encoded bytes are copied into a buffer one byte longer, and that last byte is
 			// set to zero; for example, "ab" yields three bytes, the last one zero.

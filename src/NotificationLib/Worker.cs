@@ -1534,7 +1534,7 @@ namespace NotificationLib
                 _queueWatcher.WaitForChanged(WatcherChangeTypes.Created);
                 return true;
             }
-            catch (ThreadAbortException e)
+            catch (ThreadAbortException)
             {
                 Log.Info($"ThreadAbortException caught");
                 return false;
@@ -1605,7 +1605,7 @@ namespace NotificationLib
                             }
                             Thread.Sleep(1000);
                         }
-                        catch (ThreadAbortException e)
+                        catch (ThreadAbortException)
                         {
                             Log.Info($"ThreadAbortException caught");
                         }
@@ -1617,7 +1617,7 @@ namespace NotificationLib
                     }
                     return;
                 }
-                catch (ThreadAbortException e)
+                catch (ThreadAbortException)
                 {
                     Log.Info($"ThreadAbortException caught");
                     return;
@@ -2024,8 +2024,6 @@ namespace NotificationLib
                 try
                 {
                     Log.Debug($"START");
-                    var request = httpListenerContext.Request;
-                    var queryString = HttpUtility.ParseQueryString(request.Url.Query);
                     string json = GetStatusResponseJsonImpl();
                     return HttpWriteResponseText(
                         json,
@@ -2710,7 +2708,7 @@ namespace NotificationLib
                         throw new Exception($"MemCpy failed");
                     }           
                     int wParam = 0;
-                    int lParam = (int)iptrAddr.ToInt32();
+                    int lParam = iptrAddr.ToInt32();
                     if(!WinApi.PostMessage(
                         hWnd,
                         uMsg,
