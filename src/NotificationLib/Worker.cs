@@ -1831,37 +1831,37 @@ namespace NotificationLib
                         Log.Info($"QuerySrting[{i}]: {key}={val}");
                     }
                 }
-                Log.Info($"{"ContentEncoding.CodePage"}: {request.ContentEncoding.CodePage}");
-                Log.Info($"{"ContentEncoding.EncodingName"}: {request.ContentEncoding.EncodingName}");
-                Log.Info($"{"ContentEncoding.HeaderName"}: {request.ContentEncoding.HeaderName}");
-                Log.Info($"{"ContentLength64"}: {request.ContentLength64}");
-                Log.Info($"{"ContentType"}: {request.ContentType}");
-                Log.Info($"{"HasEntityBody"}: {request.HasEntityBody}");
-                Log.Info($"{"HttpMethod"}: {request.HttpMethod}");
-                Log.Info($"{"IsAuthenticated"}: {request.IsAuthenticated}");
-                Log.Info($"{"IsLocal"}: {request.IsLocal}");
-                Log.Info($"{"IsSecureConnection"}: {request.IsSecureConnection}");
-                Log.Info($"{"IsWebSocketRequest"}: {request.IsWebSocketRequest}");
-                Log.Info($"{"KeepAlive"}: {request.KeepAlive}");
-                Log.Info($"{"LocalEndPoint.Adress"}: {request.LocalEndPoint.Address}");
-                Log.Info($"{"LocalEndPoint.AdressFamily"}: {request.LocalEndPoint.AddressFamily}");
-                Log.Info($"{"LocalEndPoint.Port"}: {request.LocalEndPoint.Port}");
-                Log.Info($"{"ProtocolVersion.Major"}: {request.ProtocolVersion.Major}");
-                Log.Info($"{"ProtocolVersion.Minor"}: {request.ProtocolVersion.Minor}");
-                Log.Info($"{"ProtocolVersion.Revision"}: {request.ProtocolVersion.Revision}");
-                Log.Info($"{"ProtocolVersion.Build"}: {request.ProtocolVersion.Build}");
-                Log.Info($"{"RawUrl"}: {request.RawUrl}");
-                Log.Info($"{"RemoteEndPoint.Adress"}: {request.RemoteEndPoint.Address}");
-                Log.Info($"{"RemoteEndPoint.AdressFamily"}: {request.RemoteEndPoint.AddressFamily}");
-                Log.Info($"{"RemoteEndPoint.Port"}: {request.RemoteEndPoint.Port}");
-                Log.Info($"{"RequestTraceIdentifier"}: {request.RequestTraceIdentifier}");
-                Log.Info($"{"ServiceName"}: {request.ServiceName}");
-                Log.Info($"{"Url.OriginalString"}: {request.Url.OriginalString}");
-                Log.Info($"{"Url.AbsoluteUri"}: {request.Url.AbsoluteUri}");
-                Log.Info($"{"UrlReferrer"}: {request.UrlReferrer}");
-                Log.Info($"{"UserAgent"}: {request.UserAgent}");
-                Log.Info($"{"UserHostAddress"}: {request.UserHostAddress}");
-                Log.Info($"{"UserHostName"}: {request.UserHostName}");
+                Log.Info($"ContentEncoding.CodePage: {request.ContentEncoding.CodePage}");
+                Log.Info($"ContentEncoding.EncodingName: {request.ContentEncoding.EncodingName}");
+                Log.Info($"ContentEncoding.HeaderName: {request.ContentEncoding.HeaderName}");
+                Log.Info($"ContentLength64: {request.ContentLength64}");
+                Log.Info($"ContentType: {request.ContentType}");
+                Log.Info($"HasEntityBody: {request.HasEntityBody}");
+                Log.Info($"HttpMethod: {request.HttpMethod}");
+                Log.Info($"IsAuthenticated: {request.IsAuthenticated}");
+                Log.Info($"IsLocal: {request.IsLocal}");
+                Log.Info($"IsSecureConnection: {request.IsSecureConnection}");
+                Log.Info($"IsWebSocketRequest: {request.IsWebSocketRequest}");
+                Log.Info($"KeepAlive: {request.KeepAlive}");
+                Log.Info($"LocalEndPoint.Adress: {request.LocalEndPoint.Address}");
+                Log.Info($"LocalEndPoint.AdressFamily: {request.LocalEndPoint.AddressFamily}");
+                Log.Info($"LocalEndPoint.Port: {request.LocalEndPoint.Port}");
+                Log.Info($"ProtocolVersion.Major: {request.ProtocolVersion.Major}");
+                Log.Info($"ProtocolVersion.Minor: {request.ProtocolVersion.Minor}");
+                Log.Info($"ProtocolVersion.Revision: {request.ProtocolVersion.Revision}");
+                Log.Info($"ProtocolVersion.Build: {request.ProtocolVersion.Build}");
+                Log.Info($"RawUrl: {request.RawUrl}");
+                Log.Info($"RemoteEndPoint.Adress: {request.RemoteEndPoint.Address}");
+                Log.Info($"RemoteEndPoint.AdressFamily: {request.RemoteEndPoint.AddressFamily}");
+                Log.Info($"RemoteEndPoint.Port: {request.RemoteEndPoint.Port}");
+                Log.Info($"RequestTraceIdentifier: {request.RequestTraceIdentifier}");
+                Log.Info($"ServiceName: {request.ServiceName}");
+                Log.Info($"Url.OriginalString: {request.Url.OriginalString}");
+                Log.Info($"Url.AbsoluteUri: {request.Url.AbsoluteUri}");
+                Log.Info($"UrlReferrer: {request.UrlReferrer}");
+                Log.Info($"UserAgent: {request.UserAgent}");
+                Log.Info($"UserHostAddress: {request.UserHostAddress}");
+                Log.Info($"UserHostName: {request.UserHostName}");
                 if (request.UserLanguages != null)
                 {
                     int UserLanguagesCount = request.UserLanguages.Length;
@@ -2003,7 +2003,7 @@ namespace NotificationLib
                 catch (Exception ex)
                 {
                     Log.Error(ex);
-                    var text = $"ERROR ({"500 internal server error"}, {ex.Message})";
+                    var text = $"ERROR (500 internal server error, {ex.Message})";
                     HttpWriteResponseText(
                         text,
                         HttpStatusCode.InternalServerError,
@@ -2034,7 +2034,7 @@ namespace NotificationLib
                 catch (Exception ex)
                 {
                     Log.Error(ex);
-                    var text = $"ERROR ({"500 internal server error"}, {ex.Message})";
+                    var text = $"ERROR (500 internal server error, {ex.Message})";
                     HttpWriteResponseText(
                         text,
                         HttpStatusCode.InternalServerError,
