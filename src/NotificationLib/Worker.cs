@@ -481,7 +481,7 @@ namespace NotificationLib
                 {
                     throw new Exception($"SetConfigValue failed");
                 }
-                if(name.ToLower().Equals("NotificationLib.Processing.Async".ToLower()))
+                if(name.ToLower().Equals(Consts.CONFIG_NAME_NotificationLib_Processing_Async.ToLower()))
                 {
                     SetupAsyncProcessing();
                 }
