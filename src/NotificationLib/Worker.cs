@@ -3069,7 +3069,7 @@ namespace NotificationLib
         {
             try
             {
-                Log.Debug($"DONE");
+                Log.Debug($"START");
                 Log.Debug($"path='{path}'");
                 Log.Debug($"id='{id}'");
                 Log.Debug($"data='{data}'");
