@@ -28,7 +28,7 @@ internal static class Globals
 		get
 		{
 			if (_progFileVersionInfo == null) {
-				_progFileVersionInfo = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
+				_progFileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
 			}
 			return _progFileVersionInfo;
 		}
@@ -72,7 +72,7 @@ internal static class Globals
 		{
 			if (_progAssemblyGuid == null) {
 				// Reads the Guid attribute declared on the assembly itself, not on any type.
-				var attr = System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttribute<System.Runtime.InteropServices.GuidAttribute>();
+				var attr = Assembly.GetExecutingAssembly().GetCustomAttribute<GuidAttribute>();
 				_progAssemblyGuid = attr.Value;
 			}
 			return _progAssemblyGuid;

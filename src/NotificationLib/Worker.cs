@@ -2950,9 +2950,9 @@ namespace NotificationLib
         {
             try
             {
-                if (System.IO.File.Exists(fileName))  
+                if (File.Exists(fileName))  
                 {
-                    System.IO.File.Delete(fileName);
+                    File.Delete(fileName);
                 }
             }
             catch (Exception ex)
