@@ -52,7 +52,7 @@ namespace NotificationLib
         private object _HttpProcessStatusRequestLock = new object();
         private object _GetStatusResponseJsonImplLock = new object();
         private object _GetProxyAsyncQueueStatusLock = new object();
-        private object _GetSubscriptionStatusLock = new object();
+        private object _GetSubscriptionStatusListLock = new object();
         private object _GetProxyAsyncDirectoryInfoLock = new object();
         private object _ExistsMessageIdInDirectoryLock = new object();
         private object _ProcessNotificationRawImplLock = new object();
@@ -2115,7 +2115,7 @@ namespace NotificationLib
         }
         private List<SubscriptionStatus> GetSubscriptionStatusList()
         {
-            lock(_GetSubscriptionStatusLock)
+            lock(_GetSubscriptionStatusListLock)
             {
                 try
                 {
